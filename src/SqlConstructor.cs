@@ -11,6 +11,7 @@ using ZenviNia.SQL.QM.Config.DataSources;
 using System.Security.Cryptography.X509Certificates;
 using System.Data.SqlClient;
 using System.Globalization;
+using System.IO;
 
 namespace ZenviNia.SQL.QM
 {
@@ -58,9 +59,13 @@ namespace ZenviNia.SQL.QM
             return this;
         }
 
+        /// <summary>
+        /// Adds the JSON query description held by the file, looked up under the data source's
+        /// XmlFiles folder (an absolute name is taken as it is).
+        /// </summary>
         public SqlConstructor IncludeFromFile(string fileName)
         {
-            return this;
+            return ConfigQuery(File.ReadAllText(Path.Combine(_configQueryDS.XmlFiles, fileName)));
         }
 
         /// <summary>
@@ -468,8 +473,7 @@ namespace ZenviNia.SQL.QM
 
         protected virtual string CreateOrderByOperator(SqlQueryParameters sqlParams)
         {
-            StringBuilder result = new StringBuilder("ORDER BY ");
-            // Only the last field can be DESC; earlier fields always sort ascending.
+            StringBuilder result = new StringBuilder(" ORDER BY ");
             string lastField = sqlParams.Order.Last().Field;
 
             sqlParams.Order.ForEach(o =>
@@ -493,7 +497,7 @@ namespace ZenviNia.SQL.QM
                         result.Append(string.Format("{0}.{1}", element.TablaADD, element.CampoADD));
                     }
 
-                    if (o.OrderType == SqlParamConfig.EnumQueryOrder.DESC && o.Field.Equals(lastField))
+                    if (o.OrderType == SqlParamConfig.EnumQueryOrder.DESC)
                     {
                         result.Append(" DESC");
                     }
