@@ -13,8 +13,13 @@ if ! command -v pg_ctlcluster >/dev/null || ! ls /usr/lib/postgresql/*/bin/postg
     apt-get update -q
     DEBIAN_FRONTEND=noninteractive apt-get install -y -q postgresql
 fi
-read -r version cluster _ < <(pg_lsclusters -h | head -n 1)
-pg_ctlcluster "$version" "$cluster" status >/dev/null || pg_ctlcluster "$version" "$cluster" start
+read -r version cluster _ _ _ datadir _ < <(pg_lsclusters -h | head -n 1)
+if ! pg_isready -q -h /var/run/postgresql -p "$PGPORT"; then
+    # a machine restored from a snapshot keeps the pid and socket lock files of a server that no longer
+    # runs; the numbers they name may belong to other processes now, so they are not asked
+    pgrep -x postgres >/dev/null || rm -f "$datadir/postmaster.pid" /var/run/postgresql/.s.PGSQL.*
+    pg_ctlcluster "$version" "$cluster" start
+fi
 
 as_postgres() { runuser -u postgres -- psql -h /var/run/postgresql -p "$PGPORT" -qtA "$@"; }
 [ -n "$(as_postgres -c "SELECT 1 FROM pg_roles WHERE rolname = 'qm'")" ] || as_postgres -c "CREATE ROLE qm LOGIN PASSWORD 'qm'"
