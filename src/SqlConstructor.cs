@@ -317,7 +317,7 @@ namespace ZenviNia.SQL.QM
                                 for (int u = 0; u < arrayValues.Length; u++)
                                 {
                                     sqlText.Append(ChangeValue(element.TipoDato, arrayValues[u], 1));
-                                    if (arrayValues[u] != lastArray)
+                                    if (u != arrayValues.Length - 1)
                                     {
                                         sqlText.Append(",");
                                     }
@@ -446,10 +446,11 @@ namespace ZenviNia.SQL.QM
                 {
                     double res;
                     // For "!=" on a nullable number, NULL is swapped for value+0.0001 so null rows
-                    // still count as different, e.g. 5 gives ISNULL(col,5.0001) != 5.
-                    if ((value != string.Empty && (equal.Trim() == "!=") && double.TryParse(value, out res)))
+                    // still count as different, e.g. 5 gives ISNULL(col,5.0001) != 5. The number is
+                    // read and written with the invariant culture, as ChangeValue reads it.
+                    if ((value != string.Empty && (equal.Trim() == "!=") && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out res)))
                     {
-                        clause = " ISNULL(" + columName + "," + (res + 0.0001) + ") " + equal + value;
+                        clause = " ISNULL(" + columName + "," + (res + 0.0001).ToString(CultureInfo.InvariantCulture) + ") " + equal + value;
                     }
                 }
             }
@@ -464,9 +465,9 @@ namespace ZenviNia.SQL.QM
                 sqlParams.CondicionSubQuery.ForEach(o =>
                 {
                     string sqlText = CreateSQLQuery(o);
-                    // Keyed by the subquery's first attribute; two subqueries with the same first
-                    // attribute throw on the duplicate key.
-                    _operationSubQuery.Add(o.Atributos.FirstOrDefault().Atributo, sqlText);
+                    // Keyed by the subquery's first attribute; a later subquery with the same first
+                    // attribute, in this query or an earlier one, replaces the earlier text.
+                    _operationSubQuery[o.Atributos.FirstOrDefault().Atributo] = sqlText;
                 });
             }
         }
@@ -521,7 +522,7 @@ namespace ZenviNia.SQL.QM
                 {
                     IDiccionarioElement element = DictionaryMapContext.Instance.GetDictionaryElement(o.Atributo);
 
-                    if (!_tables.Where(t => t.TableName == element.TablaADD).Any())
+                    if (element != null && !_tables.Where(t => t.TableName == element.TablaADD).Any())
                     {
                         if (!(element.Documento.Equals("CERTIFICADO") || element.TablaADD.Equals("v_Expedientes")))
                         {
@@ -569,7 +570,7 @@ namespace ZenviNia.SQL.QM
                 {
                     IDiccionarioElement element = DictionaryMapContext.Instance.GetDictionaryElement(o.Field);
 
-                    if (!_tables.Where(t => t.TableName == element.TablaADD).Any())
+                    if (element != null && !_tables.Where(t => t.TableName == element.TablaADD).Any())
                     {
                         if (!(element.Documento.Equals("CERTIFICADO") || element.TablaADD.Equals("v_Expedientes")))
                         {

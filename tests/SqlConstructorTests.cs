@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -37,7 +38,8 @@ namespace ZenviNia.SQL.QM.Tests
         [Fact]
         public void CadaCampoDelOrdenConservaSuDireccion()
         {
-            string sql = Construir(@"{""Atributos"":[{""Atributo"":""Folio""}],""Order"":[{""Field"":""Descuento"",""OrderType"":""DESC""},{""Field"":""Folio"",""OrderType"":""ASC""}]}");
+            // A field missing from the dictionary is skipped, as in the ORDER BY itself.
+            string sql = Construir(@"{""Atributos"":[{""Atributo"":""Folio""}],""Order"":[{""Field"":""NoExiste"",""OrderType"":""ASC""},{""Field"":""Descuento"",""OrderType"":""DESC""},{""Field"":""Folio"",""OrderType"":""ASC""}]}");
 
             Assert.EndsWith(" ORDER BY documentos.Descuento DESC,documentos.Folio", sql);
             // NULLs sort first when descending on PostgreSQL, so A-002 (descuento 50) comes last.
@@ -76,6 +78,7 @@ namespace ZenviNia.SQL.QM.Tests
         [InlineData(@"{""Atributo"":""Folio"",""Operador"":""InLista"",""Condicion"":""Igual"",""Valor"":""A-001|B-001""}", "A-001,B-001")]
         [InlineData(@"{""Atributo"":""Folio"",""Operador"":""InLista"",""Condicion"":""Diferente"",""Valor"":""A-001|B-001""}", "A-002")]
         [InlineData(@"{""Atributo"":""Folio"",""Operador"":""Valor"",""Condicion"":""Diferente"",""Valor"":""A-001""},{""Atributo"":""Cantidad"",""Operador"":""Valor"",""Condicion"":""Igual"",""Valor"":""2""}", "B-001")]
+        [InlineData(@"{""Atributo"":""NoExiste"",""Operador"":""Valor"",""Condicion"":""Igual"",""Valor"":""x""},{""Atributo"":""Folio"",""Operador"":""Valor"",""Condicion"":""Igual"",""Valor"":""A-002""}", "A-002")]
         public void CadaOperadorFiltraLasFilasPedidas(string operadores, string folios)
         {
             string sql = Construir(@"{""Atributos"":[{""Atributo"":""Folio""}],""Operadores"":[" + operadores + "]" + Ordenado);
@@ -84,13 +87,34 @@ namespace ZenviNia.SQL.QM.Tests
         }
 
         [Fact]
+        public void UnNumeroDistintoSeEscribeIgualEnUnaCulturaConComaDecimal()
+        {
+            CultureInfo cultura = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("es-ES");
+            try
+            {
+                string sql = Construir(@"{""Atributos"":[{""Atributo"":""Folio""}],""Operadores"":[{""Atributo"":""Descuento"",""Operador"":""Valor"",""Condicion"":""Diferente"",""Valor"":""50""}]" + Ordenado);
+
+                Assert.Equal(new[] { "A-001", "B-001" }, Columna(sql, "Folio"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = cultura;
+            }
+        }
+
+        [Fact]
         public void UnaSubconsultaFiltraPorLasFilasQueDevuelve()
         {
-            string sql = Construir(@"{""Atributos"":[{""Atributo"":""Folio""}],
+            string json = @"{""Atributos"":[{""Atributo"":""Folio""}],
                 ""Operadores"":[{""Atributo"":""GuidDocument"",""Operador"":""SubQuery"",""Condicion"":""Igual"",""Valor"":""""}],
                 ""CondicionSubQuery"":[{""Atributos"":[{""Atributo"":""GuidDocument""}],
-                    ""Operadores"":[{""Atributo"":""Impuesto"",""Operador"":""Valor"",""Condicion"":""Igual"",""Valor"":""ISR""}]}]" + Ordenado);
+                    ""Operadores"":[{""Atributo"":""Impuesto"",""Operador"":""Valor"",""Condicion"":""Igual"",""Valor"":""ISR""}]}]" + Ordenado;
 
+            // A second query with a subquery on the same first attribute builds the same text.
+            string[] consultas = SqlConstructor.Create().ConfigDataSource(DictionaryMapContext.Instance.DataSources).ConfigQuery(json).ConfigQuery(json).Build().ToArray();
+            string sql = consultas[0];
+            Assert.Equal(new[] { sql, sql }, consultas);
             Assert.Contains("documentos.GuidDocument  IN(SELECT documentos.GuidDocument GuidDocument FROM  documentos LEFT JOIN", sql);
             Assert.Equal(new[] { "B-001" }, Columna(sql, "Folio"));
         }
