@@ -27,7 +27,8 @@ namespace ZenviNia.SQL.QM.Helper
 
             while (dr.Read())
             {
-                T newObject = new T();
+                // Boxed once, so SetValue fills this object also when T is a struct.
+                object newObject = new T();
                 for (int index = 0; index < dr.FieldCount; index++)
                 {
                     // Columns with no writable property of the same name are skipped.
@@ -48,7 +49,7 @@ namespace ZenviNia.SQL.QM.Helper
                         }
                     }
                 }
-                entitys.Add(newObject);
+                entitys.Add((T)newObject);
             }
             // The reader is always closed after the last row, so callers cannot read it again.
             dr.Close();
