@@ -312,8 +312,6 @@ namespace ZenviNia.SQL.QM
 
                                 sqlText.Append(columnSource + include + " IN(");
 
-                                var lastArray = arrayValues.LastOrDefault();
-
                                 for (int u = 0; u < arrayValues.Length; u++)
                                 {
                                     sqlText.Append(ChangeValue(element.TipoDato, arrayValues[u], 1));
