@@ -20,10 +20,6 @@ namespace ZenviNia.SQL.QM.Execution
         /// </summary>
         private static volatile SqlExecuter instance = null;
         private static object syncInst = new object();
-        /// <summary>
-        /// Never assigned; CreateConnectionString builds its own local builder of the same name.
-        /// </summary>
-        private static SqlConnectionStringBuilder _connBuilder;
         private string _dbServerName;
         private string _dbServerUSR;
         private string _dbServerPWD;
@@ -158,14 +154,14 @@ namespace ZenviNia.SQL.QM.Execution
         /// </summary>
         public string CreateConnectionString(string Database)
         {
-            SqlConnectionStringBuilder _connBuilder = new SqlConnectionStringBuilder();
+            SqlConnectionStringBuilder connBuilder = new SqlConnectionStringBuilder();
 
-            _connBuilder.DataSource = _dbServerName;
-            _connBuilder.UserID = _dbServerUSR;
-            _connBuilder.Password = _dbServerPWD;
-            _connBuilder.InitialCatalog = Database;
+            connBuilder.DataSource = _dbServerName;
+            connBuilder.UserID = _dbServerUSR;
+            connBuilder.Password = _dbServerPWD;
+            connBuilder.InitialCatalog = Database;
 
-            return _connBuilder.ConnectionString;
+            return connBuilder.ConnectionString;
         }
 
         /// <summary>
