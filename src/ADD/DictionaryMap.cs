@@ -16,7 +16,7 @@ namespace ZenviNia.SQL.QM.ADD
         /// Backing list; every member of this class delegates to it, so ordering, duplicates and
         /// null items follow List rules.
         /// </summary>
-        private List<IDiccionarioElement> _this = default(List<IDiccionarioElement>);
+        private List<IDiccionarioElement> _elementos;
 
         /// <summary>
         /// Constructor de la clase
@@ -24,7 +24,7 @@ namespace ZenviNia.SQL.QM.ADD
         public DictionaryMap()
         {
 
-            _this = new List<IDiccionarioElement>();
+            _elementos = new List<IDiccionarioElement>();
         }
 
         /// <summary>
@@ -34,12 +34,12 @@ namespace ZenviNia.SQL.QM.ADD
         {
             get
             {
-                return _this[index];
+                return _elementos[index];
             }
 
             set
             {
-                _this[index] = value;
+                _elementos[index] = value;
             }
         }
 
@@ -50,7 +50,7 @@ namespace ZenviNia.SQL.QM.ADD
         {
             get
             {
-                return _this.Count;
+                return _elementos.Count;
             }
         }
 
@@ -71,7 +71,7 @@ namespace ZenviNia.SQL.QM.ADD
         /// </summary>
         public void Add(IDiccionarioElement item)
         {
-            _this.Add(item);
+            _elementos.Add(item);
         }
 
         /// <summary>
@@ -79,7 +79,7 @@ namespace ZenviNia.SQL.QM.ADD
         /// </summary>
         public void Clear()
         {
-            _this.Clear();
+            _elementos.Clear();
         }
 
         /// <summary>
@@ -87,7 +87,7 @@ namespace ZenviNia.SQL.QM.ADD
         /// </summary>
         public bool Contains(IDiccionarioElement item)
         {
-            return _this.Contains(item);
+            return _elementos.Contains(item);
         }
 
         /// <summary>
@@ -95,7 +95,7 @@ namespace ZenviNia.SQL.QM.ADD
         /// </summary>
         public void CopyTo(IDiccionarioElement[] array, int arrayIndex)
         {
-            _this.CopyTo(array, arrayIndex);
+            _elementos.CopyTo(array, arrayIndex);
         }
         
         /// <summary>
@@ -103,12 +103,12 @@ namespace ZenviNia.SQL.QM.ADD
         /// </summary>
         public IEnumerator<IDiccionarioElement> GetEnumerator()
         {
-            return (IEnumerator<IDiccionarioElement>)_this.GetEnumerator();
+            return _elementos.GetEnumerator();
         }
 
         public int IndexOf(IDiccionarioElement item)
         {
-            return _this.IndexOf(item);
+            return _elementos.IndexOf(item);
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace ZenviNia.SQL.QM.ADD
         /// </summary>
         public void Insert(int index, IDiccionarioElement item)
         {
-            _this.Insert(index, item);
+            _elementos.Insert(index, item);
         }
 
         /// <summary>
@@ -124,17 +124,17 @@ namespace ZenviNia.SQL.QM.ADD
         /// </summary>
         public bool Remove(IDiccionarioElement item)
         {
-            return _this.Remove(item);
+            return _elementos.Remove(item);
         }
 
         public void RemoveAt(int index)
         {
-            _this.RemoveAt(index);
+            _elementos.RemoveAt(index);
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            return (System.Collections.IEnumerator)_this.GetEnumerator();
+            return _elementos.GetEnumerator();
         }
     }
 }
