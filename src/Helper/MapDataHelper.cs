@@ -16,7 +16,7 @@ namespace ZenviNia.SQL.QM.Helper
         public static List<T> MapDataToBusinessEntityCollection<T>(IDataReader dr) where T : new()
         {
             Type businessEntityType = typeof(T);
-            List<T> entitys = new List<T>();
+            List<T> entities = new List<T>();
             Hashtable hashtable = new Hashtable();
             PropertyInfo[] properties = businessEntityType.GetProperties();
 
@@ -35,7 +35,7 @@ namespace ZenviNia.SQL.QM.Helper
                     PropertyInfo info = (PropertyInfo)hashtable[dr.GetName(index).ToUpper()];
                     if ((info != null) && info.CanWrite)
                     {
-                        object value2 = dr.GetValue(index);
+                        object value = dr.GetValue(index);
 
 
                         // DBNull becomes null; a value-type property that is not nullable will
@@ -45,16 +45,16 @@ namespace ZenviNia.SQL.QM.Helper
                             info.SetValue(newObject, null, null);
                         }
                         else {
-                            info.SetValue(newObject, value2, null);
+                            info.SetValue(newObject, value, null);
                         }
                     }
                 }
-                entitys.Add((T)newObject);
+                entities.Add((T)newObject);
             }
             // The reader is always closed after the last row, so callers cannot read it again.
             dr.Close();
 
-            return entitys;
+            return entities;
         }
     }
 }
