@@ -127,21 +127,20 @@ namespace ZenviNia.SQL.QM
         {
             try
             {
-                Assembly _assembly = Assembly.GetExecutingAssembly();
+                Assembly assembly = Assembly.GetExecutingAssembly();
                 // The resource name is the assembly name plus the folder and file, e.g.
                 // "MyAsm.DictionarySrc.DiccionarioDatos.csv"; if it does not match, the stream is
                 // null and the failure goes through the catch.
-                var _resourceName = String.Format("{0}.DictionarySrc.{1}", _assembly.GetName().Name, "DiccionarioDatos.csv");
+                var resourceName = String.Format("{0}.DictionarySrc.{1}", assembly.GetName().Name, "DiccionarioDatos.csv");
 
-                using (Stream _stream = _assembly.GetManifestResourceStream(_resourceName))
+                using (Stream stream = assembly.GetManifestResourceStream(resourceName))
                 {
-                    using (StreamReader _line = new StreamReader(_stream))
+                    using (StreamReader reader = new StreamReader(stream))
                     {
-                        String _st1 = String.Empty;
-                        _st1 = _line.ReadLine();
+                        String line = reader.ReadLine();
 
                         // The first line is parsed before the emptiness check, so a resource with
-                        // no lines makes _st1 null and Split throws; the catch then logs it and
+                        // no lines makes line null and Split throws; the catch then logs it and
                         // raises the fail event. Reading also stops at the first blank line,
                         // ignoring any rows after it.
                         do
@@ -151,29 +150,29 @@ namespace ZenviNia.SQL.QM
                             // fields throws IndexOutOfRange and a non-numeric IdItem, NivelTabla
                             // or Nullable throws FormatException. Rows added before the failure
                             // stay in the map.
-                            string[] camp = _st1.Split(',');
+                            string[] campos = line.Split(',');
 
                             _dictionaryMap.Add(new DictionayElement
                             {
-                                IdItem = int.Parse(camp[0]),
-                                Etiqueta = camp[1].Trim(),
-                                Descripcion = camp[2].Trim(),
-                                CampoADD = camp[3].Trim(),
-                                TablaADD = camp[4].Trim(),
-                                TipoDato = camp[5].Trim(),
-                                Longitud = camp[6].Trim(),
-                                NivelTabla = int.Parse(camp[7]),
-                                Nullable = int.Parse(camp[8]),
-                                Documento = camp[9].Trim(),
-                                Visible = camp[10].Trim(),
-                                Agrupador = camp[11].Trim(),
-                                Orden = camp[12].Trim(),
-                                Suma = camp[13].Trim()
+                                IdItem = int.Parse(campos[0]),
+                                Etiqueta = campos[1].Trim(),
+                                Descripcion = campos[2].Trim(),
+                                CampoADD = campos[3].Trim(),
+                                TablaADD = campos[4].Trim(),
+                                TipoDato = campos[5].Trim(),
+                                Longitud = campos[6].Trim(),
+                                NivelTabla = int.Parse(campos[7]),
+                                Nullable = int.Parse(campos[8]),
+                                Documento = campos[9].Trim(),
+                                Visible = campos[10].Trim(),
+                                Agrupador = campos[11].Trim(),
+                                Orden = campos[12].Trim(),
+                                Suma = campos[13].Trim()
                             });
 
-                            _st1 = _line.ReadLine();
+                            line = reader.ReadLine();
                         }
-                        while (!String.IsNullOrEmpty(_st1));
+                        while (!String.IsNullOrEmpty(line));
 
                         //informa que se logro completar el mapeo
                         OnLoadDictionaySuccess(this, new EventArgs());
@@ -224,19 +223,19 @@ namespace ZenviNia.SQL.QM
                 // for joins to exist.
                 if (!String.IsNullOrEmpty(_tableJoinConnectionString))
                 {
-                    using (SqlConnection _connection = new SqlConnection(_tableJoinConnectionString))
+                    using (SqlConnection connection = new SqlConnection(_tableJoinConnectionString))
                     {
-                        _connection.Open();
+                        connection.Open();
 
-                        SqlCommand _cmd = _connection.CreateCommand();
-                        _cmd.CommandType = CommandType.Text;
-                        _cmd.CommandText = _tableRelations;
-                        IDataReader _dataCampos = _cmd.ExecuteReader();
+                        SqlCommand cmd = connection.CreateCommand();
+                        cmd.CommandType = CommandType.Text;
+                        cmd.CommandText = _tableRelations;
+                        IDataReader reader = cmd.ExecuteReader();
 
                         // The reader's column aliases are what MapDataToBusinessEntityCollection
                         // maps to TableJoinAttribute properties, so renaming an alias changes the
                         // mapping.
-                        _tableJoinList = MapDataHelper.MapDataToBusinessEntityCollection<TableJoinAttribute>(_dataCampos);
+                        _tableJoinList = MapDataHelper.MapDataToBusinessEntityCollection<TableJoinAttribute>(reader);
                     }
                     //informa que se logro completar el mapeo
                     OnLoadDictionaySuccess(this, new EventArgs());
@@ -257,17 +256,17 @@ namespace ZenviNia.SQL.QM
 
         public IList<TableJoinAttribute> GetTableRelatedOrder(List<String> tables)
         {
-            IList<TableJoinAttribute> _tablesRef = new List<TableJoinAttribute>();
+            IList<TableJoinAttribute> tablesRef = new List<TableJoinAttribute>();
 
             // The output is grouped in the order of the given table list, not the query order, and
             // a table listed twice contributes its relations twice.
             tables.ForEach(x => {
                 _tableJoinList.Where(n => n.TablaPadre == x).ToList().ForEach(y => {
-                    _tablesRef.Add(y);
+                    tablesRef.Add(y);
                 });
             });
 
-            return _tablesRef;
+            return tablesRef;
         }
 
         public IList<TableJoinAttribute> GetRefTableJoins(String tableName)
