@@ -181,7 +181,7 @@ namespace ZenviNia.SQL.QM
             }
             catch (Exception ex)
             {
-                SaciLog.Logger.Write(new SaciLog.LogEntry(String.Format("{0} - {1}", MethodBase.GetCurrentMethod().Name, ex.Message), "Exception", 0, 1, SaciLog.TraceEventType.Error, "DictionaryMapContext"));
+                SaciLog.Logger.Write(new SaciLog.LogEntry(String.Format("{0} - {1}", MethodBase.GetCurrentMethod().Name, ex.Message), "Exception", 0, 1, TraceEventType.Error, "DictionaryMapContext"));
                 //informa que a ocurrido un error en la carga
                 OnLoadDictionaryFail(this, new EventArgs());
             }
@@ -243,7 +243,7 @@ namespace ZenviNia.SQL.QM
             }
             catch (Exception ex)
             {
-                SaciLog.Logger.Write(new SaciLog.LogEntry(String.Format("{0} - {1}", MethodBase.GetCurrentMethod().Name, ex.Message), "Exception", 0, 1, SaciLog.TraceEventType.Error, "DictionaryMapContext"));
+                SaciLog.Logger.Write(new SaciLog.LogEntry(String.Format("{0} - {1}", MethodBase.GetCurrentMethod().Name, ex.Message), "Exception", 0, 1, TraceEventType.Error, "DictionaryMapContext"));
                 //informa que a ocurrido un error en la carga
                 OnLoadDictionaryFail(this, new EventArgs());
             }

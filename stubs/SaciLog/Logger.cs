@@ -1,14 +1,10 @@
 // Stand-in for the SaciLog logging library, which no package registry serves: only the members the
 // library calls. Logger.Write puts each entry on standard error as one line.
 using System;
+using System.Diagnostics;
 
 namespace SaciLog
 {
-    public enum TraceEventType
-    {
-        Error
-    }
-
     public class LogEntry
     {
         private string _message;
