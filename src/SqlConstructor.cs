@@ -193,23 +193,23 @@ namespace ZenviNia.SQL.QM
             StringBuilder sqlText = new StringBuilder();
             // The table with the lowest level is the FROM table; every other table is left-joined
             // to it.
-            string _tablaPrincipal = _tables.OrderBy(o => o.Order).FirstOrDefault().TableName;
-            sqlText.Append("FROM  " + _tablaPrincipal);
+            string tablaPrincipal = _tables.OrderBy(o => o.Order).FirstOrDefault().TableName;
+            sqlText.Append("FROM  " + tablaPrincipal);
 
             _tables.OrderBy(o => o.Order).ToList().ForEach(x =>
             {
-                if (x.TableName != _tablaPrincipal)
+                if (x.TableName != tablaPrincipal)
                 {
 
                     sqlText.Append(" LEFT JOIN " + x.TableName + " ON ");
-                    List<TableJoinAttribute> relations = DictionaryMapContext.Instance.GetTableRelatedOrder(new List<string> { (x.TableName) }).ToList();
-                    var tableRelation = relations.Where(r => r.TablaReferencia == x.TableName && r.TablaPadre == _tablaPrincipal);
+                    List<TableJoinAttribute> relations = DictionaryMapContext.Instance.GetTableRelatedOrder(new List<string> { x.TableName }).ToList();
+                    var tableRelation = relations.Where(r => r.TablaReferencia == x.TableName && r.TablaPadre == tablaPrincipal);
 
                     // Relations are looked up first parent-to-child, then reversed, then through a
                     // table both share a reference to.
                     if (tableRelation.Count() == 0)
                     {
-                        tableRelation = relations.Where(r => r.TablaReferencia == _tablaPrincipal && r.TablaPadre == x.TableName);
+                        tableRelation = relations.Where(r => r.TablaReferencia == tablaPrincipal && r.TablaPadre == x.TableName);
 
                         if (tableRelation.Count() == 0)
                         {
@@ -283,15 +283,15 @@ namespace ZenviNia.SQL.QM
 
                             case SqlParamConfig.EnumQueryOperador.Comodin:
 
-                                var inclue = o.Condicion == SqlParamConfig.EnumQueryCondition.Diferente ? " NOT" : "";
+                                var notLike = o.Condicion == SqlParamConfig.EnumQueryCondition.Diferente ? " NOT" : "";
 
-                                sqlText.Append(columnSource + inclue + " LIKE '%" + EscapeLiteral(o.Valor) + "%'");
+                                sqlText.Append(columnSource + notLike + " LIKE '%" + EscapeLiteral(o.Valor) + "%'");
                                 break;
 
 
                             case SqlParamConfig.EnumQueryOperador.Rango:
 
-                                var contains = o.Condicion == SqlParamConfig.EnumQueryCondition.Diferente ? " NOT" : "";
+                                var notBetween = o.Condicion == SqlParamConfig.EnumQueryCondition.Diferente ? " NOT" : "";
 
                                 // Expects "from|to"; a value without a pipe throws on the second
                                 // index.
@@ -299,18 +299,18 @@ namespace ZenviNia.SQL.QM
 
                                 // Passing 2 for the upper bound makes a bare date run to 23:59:59,
                                 // so the whole last day is included.
-                                sqlText.Append(columnSource + contains + " BETWEEN " + ChangeValue(element.TipoDato, rangeValue[0], 1) +
+                                sqlText.Append(columnSource + notBetween + " BETWEEN " + ChangeValue(element.TipoDato, rangeValue[0], 1) +
                                                " AND " + ChangeValue(element.TipoDato, rangeValue[1], 2));
                                 break;
 
 
                             case SqlParamConfig.EnumQueryOperador.InLista:
 
-                                var include = o.Condicion == SqlParamConfig.EnumQueryCondition.Diferente ? " NOT" : "";
+                                var notIn = o.Condicion == SqlParamConfig.EnumQueryCondition.Diferente ? " NOT" : "";
 
                                 var arrayValues = o.Valor.Split('|');
 
-                                sqlText.Append(columnSource + include + " IN(");
+                                sqlText.Append(columnSource + notIn + " IN(");
 
                                 for (int u = 0; u < arrayValues.Length; u++)
                                 {
@@ -325,9 +325,9 @@ namespace ZenviNia.SQL.QM
                                 break;
 
                             case SqlParamConfig.EnumQueryOperador.SubQuery:
-                                var isContains = o.Condicion == SqlParamConfig.EnumQueryCondition.Diferente ? "NOT" : "";
+                                var notInSubQuery = o.Condicion == SqlParamConfig.EnumQueryCondition.Diferente ? "NOT" : "";
 
-                                sqlText.Append(string.Format("{0} {1} IN({2})", columnSource, isContains, _operationSubQuery[o.Atributo]));
+                                sqlText.Append(string.Format("{0} {1} IN({2})", columnSource, notInSubQuery, _operationSubQuery[o.Atributo]));
                                 break;
                         }
 
@@ -369,7 +369,7 @@ namespace ZenviNia.SQL.QM
             }
             else if (typeColumn.Trim().ToLower().Contains("date") && !String.IsNullOrWhiteSpace(value))
             {
-                if (rangeNumber != 1 && rangeNumber == 2)
+                if (rangeNumber == 2)
                 {
                     if (value.Length <= 10)
                     {
@@ -427,18 +427,18 @@ namespace ZenviNia.SQL.QM
         /// <summary>
         /// On nullable columns an empty value becomes IS NULL or IS NOT NULL.
         /// </summary>
-        protected virtual string EmptyValueConversion(string columName, string value, string equal, int nulleable)
+        protected virtual string EmptyValueConversion(string columnName, string value, string equal, int nullable)
         {
-            string clause = columName + equal + value;
-            if (nulleable == 1)
+            string clause = columnName + equal + value;
+            if (nullable == 1)
             {
                 if (value == string.Empty && (equal.Trim() == "="))
                 {
-                    clause = columName + " IS NULL";
+                    clause = columnName + " IS NULL";
                 }
                 else if (value == string.Empty && (equal.Trim() == "!="))
                 {
-                    clause = columName + " IS NOT NULL";
+                    clause = columnName + " IS NOT NULL";
                 }
                 else
                 {
@@ -448,7 +448,7 @@ namespace ZenviNia.SQL.QM
                     // read and written with the invariant culture, as ChangeValue reads it.
                     if ((value != string.Empty && (equal.Trim() == "!=") && double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out res)))
                     {
-                        clause = " ISNULL(" + columName + "," + (res + 0.0001).ToString(CultureInfo.InvariantCulture) + ") " + equal + value;
+                        clause = " ISNULL(" + columnName + "," + (res + 0.0001).ToString(CultureInfo.InvariantCulture) + ") " + equal + value;
                     }
                 }
             }
